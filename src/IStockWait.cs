@@ -1,0 +1,10 @@
+/*
+ * Exposes a single Cancel operation; implementers decide what cancelling releases.
+ */
+namespace lordaTix
+{
+    internal interface IStockWait
+    {
+        void Cancel();
+    }
+}
