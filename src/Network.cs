@@ -663,7 +663,7 @@ internal sealed class Network {
 
     /// <summary>
     /// Moves cargo between the stock and the belt a sensor watches. The flag selects which sensors
-    /// act: Input-mode ones when true, Output-mode ones when false; Off sensors never act.
+    /// act: Input-mode ones when true, Output-mode ones when false; Normal sensors never act.
     /// </summary>
     private void TransferSensors(bool input) {
         var traffic = f.cargoTraffic;
@@ -672,7 +672,7 @@ internal sealed class Network {
             var monitor = traffic.monitorPool[id];
             if (monitor.id != id || !Entity(monitor.entityId)) continue;
             var setting = config.State.Sensor(f.planetId, monitor.entityId);
-            if (setting.mode == SensorMode.Off || input != (setting.mode == SensorMode.Input)) continue;
+            if (setting.mode == SensorMode.Normal || input != (setting.mode == SensorMode.Input)) continue;
             var beltId = monitor.targetBeltId;
             if (beltId <= 0 || beltId >= traffic.beltPool.Length || traffic.beltPool[beltId].id != beltId) continue;
             // Sensors with power at or below 0.1 do nothing; without an animation pool, power is

@@ -72,7 +72,7 @@ internal static class PlayerInventoryPatches
         if (!Enabled || previewing > 0) return;
         Player player = GameMain.mainPlayer;
         if (player == null) return;
-        InventoryDeposit.Collect(player.package, Plugin.Instance.State.inventory);
+        InventoryDeposit.Collect(player.package, Plugin.Instance.State.inventory, true, true);
         DeliveryPackage delivery = player.deliveryPackage;
         if (delivery?.grids == null) return;
         // Delivery slots are disabled and set to request nothing and return everything. Each
@@ -87,7 +87,7 @@ internal static class PlayerInventoryPatches
             int count = (int)Math.Min(Math.Max(0, grid.count), Plugin.Instance.State.inventory.Room(grid.itemId));
             if (count <= 0 || grid.itemId <= 0) continue;
             int item = grid.itemId, inc = 0;
-            delivery.TakeItemFromGrid(index, ref item, ref count, ref inc);
+            delivery.TakeItemFromGrid(index, ref item, ref count, out inc);
             if (count > 0 && item > 0) Plugin.Instance.State.inventory.Add(item, count);
         }
     }

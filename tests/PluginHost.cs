@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using lordaTix;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// A new game with one planet and the plug-in loaded as the loader does, in a config folder of
+/// its own; unloaded again after each test, which removes its patches.
+/// </summary>
+public abstract class PluginHost : IDisposable
+{
+    protected readonly string configFolder = Path.Combine(Path.GetTempPath(), "ds-tests-" + Guid.NewGuid().ToString("N"));
+    protected readonly PlanetFactory factory;
+    protected GameObject manager;
+    protected Plugin plugin;
+    private protected Inventory Store => plugin.State.inventory;
+
+    protected PluginHost(bool load = true)
+    {
+        factory = Game.NewGame();
+        UIRealtimeTip.shown.Clear();
+        if (load) Load();
+    }
+
+    protected void Load()
+    {
+        manager = Game.LoadPlugin(configFolder);
+        plugin = manager.GetComponent<Plugin>();
+    }
+
+    protected void Frames(int count) { for (int i = 0; i < count; i++) Game.Frame(manager); }
+
+    public void Dispose()
+    {
+        if (manager != null) UnityEngine.Object.Destroy(manager);
+        if (Directory.Exists(configFolder)) Directory.Delete(configFolder, true);
+    }
+}
