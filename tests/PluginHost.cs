@@ -33,9 +33,12 @@ public abstract class PluginHost : IDisposable
 
     protected void Frames(int count) { for (int i = 0; i < count; i++) Game.Frame(manager); }
 
+    /// <summary>Unloads the plug-in as the loader does when the game quits.</summary>
+    protected void Destroy() { UnityEngine.Object.Destroy(manager); manager = null; }
+
     public void Dispose()
     {
-        if (manager != null) UnityEngine.Object.Destroy(manager);
+        if (manager != null) Destroy();
         if (Directory.Exists(configFolder)) Directory.Delete(configFolder, true);
     }
 }
