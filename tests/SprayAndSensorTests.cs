@@ -50,6 +50,24 @@ public class SprayAndSensorTests : PluginHost
     }
 
     [Fact]
+    public void Thermal_fuel_and_resource_only_recipes_are_sprayed_only_when_their_settings_say_so()
+    {
+        Traffic.AddSpraycoater(0);
+        int plant = factory.powerSystem.AddGenerator(2204, 1), smelter = factory.factorySystem.AddAssembler(2302, 1);
+        Frames(1);
+        Store.Add(1143, 10); Store.Add(1006, 50); Store.Add(1001, 50);
+        Frames(60);
+        Assert.True(factory.powerSystem.genPool[plant].fuelCount > 0); Assert.Equal(0, factory.powerSystem.genPool[plant].fuelInc);
+        Assert.True(factory.factorySystem.assemblerPool[smelter].served[0] > 0); Assert.Equal(0, factory.factorySystem.assemblerPool[smelter].incServed[0]);
+
+        plugin.sprayThermalFuel.Value = true; plugin.sprayResourceOnlyRecipes.Value = true;
+        int sprayedPlant = factory.powerSystem.AddGenerator(2204, 1), sprayedSmelter = factory.factorySystem.AddAssembler(2302, 1);
+        Frames(1);
+        Assert.True(factory.powerSystem.genPool[sprayedPlant].fuelInc > 0);
+        Assert.True(factory.factorySystem.assemblerPool[sprayedSmelter].incServed[0] > 0);
+    }
+
+    [Fact]
     public void A_coaters_own_consumption_is_reported_and_refilled()
     {
         int belt = Traffic.AddBelt(4);
