@@ -118,9 +118,9 @@ public class StationComponent
     /// <summary>Records a remote dispatch for every remote pair: the plain outcome of deciding to send ships.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DetermineDispatch() { dispatchedCount += remotePairCount; }
-    /// <summary>Records a local dispatch for every local pair.</summary>
+    /// <summary>Records a local dispatch for every local pair, while the station is still in its planet's pool.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void InternalTickLocal(PlanetFactory factory, int timeGene) { dispatchedCount += localPairCount; }
+    public void InternalTickLocal(PlanetFactory factory, int timeGene) { var stations = factory.transport.stationPool; for (int i = 0; i < localPairCount; i++) if (stations[id] == this) dispatchedCount++; }
 }
 
 public class PlanetTransport

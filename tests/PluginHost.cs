@@ -21,7 +21,7 @@ public abstract class PluginHost : IDisposable
     protected PluginHost(bool load = true)
     {
         factory = Game.NewGame();
-        UIRealtimeTip.shown.Clear();
+        UIRealtimeTip.shown.Clear(); UIRoot.instance = null; UnityEngine.EventSystems.EventSystem.current = null;
         if (load) Load();
     }
 
