@@ -62,6 +62,10 @@ public class PlayerTests : PluginHost
         Assert.Equal(4, Player.package.AddItemStacked(1101, 4, 0, out _));
         Assert.Equal(10, Store.Count(1201)); Assert.Equal(4, Store.Count(1101));
         Assert.Equal(0, Player.package.grids[0].count);
+        // With room for 4 of 10, the 4 take their share of the spray points and the caller keeps the rest.
+        Store.Add(1201, lordaTix.Inventory.Maximum - 14);
+        Assert.Equal(4, Player.package.AddItem(1201, 10, 20, out remainInc));
+        Assert.Equal(12, remainInc);
     }
 
     [Fact]
