@@ -45,7 +45,7 @@ public static class Host
         for (var bottom = storage; bottom != null; bottom = bottom.previousStorage) bottom.topStorage = storage;
         return s.storagePool[id] = storage;
     }
-    public static int AddTank(this FactoryStorage s, int fluidId, int fluidCount) { int id = s.tankCursor++; s.tankPool[id] = new TankComponent { id = id, entityId = s.factory.AddEntityData(2106), fluidId = fluidId, fluidCount = fluidCount, fluidCapacity = 10000 }; return id; }
+    public static int AddTank(this FactoryStorage s, int fluidId, int fluidCount) { int id = s.tankCursor++; s.tankPool[id] = new TankComponent { id = id, entityId = s.factory.AddEntityData(2106), fluidId = fluidId, fluidCount = fluidCount }; return id; }
     public static StationComponent AddStation(this PlanetTransport t, bool stellar, int slots)
     {
         int id = t.stationCursor++;
@@ -67,7 +67,7 @@ public static class Host
     /// <summary>A straight belt of the given length on a path of its own.</summary>
     public static int AddBelt(this CargoTraffic t, int length)
     {
-        int pathId = t.pathCursor++; t.pathPool[pathId] = new CargoPath(pathId, length);
+        int pathId = t.pathCursor++; t.pathPool[pathId] = new CargoPath(length);
         int id = t.beltCursor++; int entity = t.factory.AddEntityData(2001);
         t.beltPool[id] = new BeltComponent { id = id, entityId = entity, segPathId = pathId };
         t.factory.entityPool[entity].beltId = id;

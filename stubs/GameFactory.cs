@@ -70,7 +70,7 @@ public struct FractionatorComponent
     public int id, entityId, belt0, belt1, belt2, fluidId, productId, fluidInputCount, fluidInputInc, productOutputCount, productOutputMax,
         fluidOutputCount, fluidOutputInc, fluidOutputMax;
     public float fluidInputCargoCount;
-    public bool isOutput0, isOutput1, isOutput2;
+    public bool isOutput1, isOutput2;
     /// <summary>Takes the fractionation recipe whose input is needId: its input fluid and its product.</summary>
     public void SetRecipe(int needId, SignData[] signPool)
     {
@@ -97,7 +97,7 @@ public class FactorySystem
     public FactorySystem(PlanetFactory factory) { this.factory = factory; }
 }
 
-public struct TankComponent { public int id, entityId, fluidId, fluidCount, fluidInc, fluidCapacity; }
+public struct TankComponent { public int id, entityId, fluidId, fluidCount, fluidInc; }
 
 public class FactoryStorage
 {
@@ -188,9 +188,9 @@ public struct SpraycoaterComponent
 /// <summary>A belt path as a row of cargo slots; a cargo takes one slot and holds a stack of up to 4.</summary>
 public class CargoPath
 {
-    public int id, pathLength;
+    public int pathLength;
     readonly int[] items; readonly byte[] stacks, incs;
-    public CargoPath(int id, int length) { this.id = id; pathLength = length; items = new int[length]; stacks = new byte[length]; incs = new byte[length]; }
+    public CargoPath(int length) { pathLength = length; items = new int[length]; stacks = new byte[length]; incs = new byte[length]; }
     public bool TryInsertItem(int index, int itemId, byte stack, byte inc)
     {
         if (index < 0 || index >= pathLength || items[index] != 0 || itemId <= 0 || stack <= 0) return false;
