@@ -11,8 +11,6 @@ public class LifeCycleTests : PluginHost
 {
     public LifeCycleTests() { Frames(1); }
 
-    StorageComponent Box(PlanetFactory on, int item, int count) { var box = on.factoryStorage.AddStorage(2101, 10); box.AddItem(item, count, 0, out _); return box; }
-
     [Fact]
     public void A_failing_pass_stops_transfers_logs_and_pops_a_tip_until_a_new_game()
     {

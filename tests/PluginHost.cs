@@ -31,6 +31,9 @@ public abstract class PluginHost : IDisposable
         plugin = manager.GetComponent<Plugin>();
     }
 
+    /// <summary>A storage box on a planet holding some of an item.</summary>
+    protected static StorageComponent Box(PlanetFactory on, int item, int count) { var box = on.factoryStorage.AddStorage(2101, 10); box.AddItem(item, count, 0, out _); return box; }
+
     protected void Frames(int count) { for (int i = 0; i < count; i++) Game.Frame(manager); }
 
     /// <summary>Unloads the plug-in as the loader does when the game quits.</summary>

@@ -20,7 +20,7 @@ public class SaveTests : PluginHost
     }
 
     /// <summary>A box on the loaded game's planet, to see whether transfers run.</summary>
-    static StorageComponent BoxWithOre() { var box = GameMain.data.factories[0].factoryStorage.AddStorage(2101, 10); box.AddItem(1001, 30, 0, out _); return box; }
+    static StorageComponent BoxWithOre() => Box(GameMain.data.factories[0], 1001, 30);
 
     [Fact]
     public void Store_and_sensor_settings_survive_a_save_and_transfers_resume()

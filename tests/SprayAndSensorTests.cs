@@ -88,20 +88,20 @@ public class SprayAndSensorTests : PluginHost
         Assert.Equal(3, Store.Count(1143));
     }
 
-    (CargoPath path, int entity) Sensor(SensorMode mode, int item)
+    CargoPath Sensor(SensorMode mode, int item)
     {
         int belt = Traffic.AddBelt(10);
         int monitor = Traffic.AddMonitor(belt, 3);
         int entity = Traffic.monitorPool[monitor].entityId;
         Frames(1);
         plugin.State.SetSensor(factory.planetId, entity, mode, item);
-        return (Traffic.GetCargoPath(Traffic.beltPool[belt].segPathId), entity);
+        return Traffic.GetCargoPath(Traffic.beltPool[belt].segPathId);
     }
 
     [Fact]
     public void A_sensor_in_input_mode_takes_the_cargo_under_it()
     {
-        var (path, _) = Sensor(SensorMode.Input, 0);
+        var path = Sensor(SensorMode.Input, 0);
         path.TryInsertItem(3, 1201, 4, 0);
         Frames(1);
         Assert.Equal(0, path.QueryItemAtIndex(3, out _, out _)); Assert.Equal(4, Store.Count(1201));
@@ -110,7 +110,7 @@ public class SprayAndSensorTests : PluginHost
     [Fact]
     public void A_sensor_in_output_mode_puts_the_chosen_item_on_the_belt()
     {
-        var (path, _) = Sensor(SensorMode.Output, 1201);
+        var path = Sensor(SensorMode.Output, 1201);
         Store.Add(1201, 10);
         Frames(1);
         Assert.Equal(1201, path.QueryItemAtIndex(3, out byte stack, out _)); Assert.Equal(4, stack);
@@ -122,7 +122,7 @@ public class SprayAndSensorTests : PluginHost
     [Fact]
     public void A_sensor_in_normal_mode_leaves_the_belt_alone()
     {
-        var (path, _) = Sensor(SensorMode.Normal, 1201);
+        var path = Sensor(SensorMode.Normal, 1201);
         path.TryInsertItem(3, 1101, 2, 0);
         Store.Add(1201, 10);
         Frames(2);

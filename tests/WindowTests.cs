@@ -59,7 +59,7 @@ public class WindowTests : PluginHost
     Vector3 Cell(int index)
     {
         var corners = new Vector3[4];
-        ((RectTransform)Window().Field("grid").GetValue<RectTransform>()).GetWorldCorners(corners);
+        Window().Field("grid").GetValue<RectTransform>().GetWorldCorners(corners);
         return new Vector3(corners[1].x + index % 14 * 46 + 22, corners[1].y - index / 14 * 46 - 22, 0);
     }
 
