@@ -16,7 +16,7 @@ public static class Host
         f.entityAnimPool[id].power = 1f;
         return id;
     }
-    public static int AddInserter(this FactorySystem s, int pickTarget, int insertTarget) { int id = s.inserterCursor++; s.inserterPool[id] = new InserterComponent { id = id, entityId = s.factory.AddEntityData(2011), pickTarget = pickTarget, insertTarget = insertTarget }; return id; }
+    public static int AddInserter(this FactorySystem s, int pickTarget) { int id = s.inserterCursor++; s.inserterPool[id] = new InserterComponent { id = id, entityId = s.factory.AddEntityData(2011), pickTarget = pickTarget }; return id; }
     public static int AddAssembler(this FactorySystem s, int protoId, int recipeId)
     {
         int id = s.assemblerCursor++;
@@ -69,7 +69,7 @@ public static class Host
     {
         int pathId = t.pathCursor++; t.pathPool[pathId] = new CargoPath(length);
         int id = t.beltCursor++; int entity = t.factory.AddEntityData(2001);
-        t.beltPool[id] = new BeltComponent { id = id, entityId = entity, segPathId = pathId };
+        t.beltPool[id] = new BeltComponent { id = id, segPathId = pathId };
         t.factory.entityPool[entity].beltId = id;
         return id;
     }

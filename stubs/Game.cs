@@ -140,7 +140,7 @@ public class GameLogic
 
 public struct EntityData { public int id, protoId, beltId, minerId, battleBaseId; }
 public struct AnimData { public float power; }
-public struct SignData { public uint signType; }
+public struct SignData { }
 
 public class PlanetFactory
 {
@@ -170,7 +170,7 @@ public class PlanetFactory
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CreateEntityLogicComponents(int entityId, PrefabDesc desc, int prebuildId) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RemoveEntityWithComponents(int id, bool needApplyNearbyCollision) { ClearObjectConn(id); entityPool[id] = default; }
+    public void RemoveEntityWithComponents(int id, bool needApplyNearbyCollision) { for (int slot = 0; slot < 16; slot++) ClearObjectConn(id, slot); entityPool[id] = default; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpgradeEntityWithComponents(int entityId, ItemProto newProto) { entityPool[entityId].protoId = newProto.ID; }
 
@@ -183,8 +183,8 @@ public class PlanetFactory
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void WriteObjectConn(int objId, int slot, bool isOutput, int otherObjId, int otherSlot)
     {
-        WriteObjectConnDirect(objId, slot, isOutput, otherObjId, otherSlot);
-        WriteObjectConnDirect(otherObjId, otherSlot, !isOutput, objId, slot);
+        connections[(objId, slot)] = (isOutput, otherObjId, otherSlot);
+        connections[(otherObjId, otherSlot)] = (!isOutput, objId, slot);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void WriteObjectConnDirect(int objId, int slot, bool isOutput, int otherObjId, int otherSlot) => connections[(objId, slot)] = (isOutput, otherObjId, otherSlot);

@@ -1,8 +1,7 @@
 /*
  * Stand-in for the factory game's planet systems and their component pools (global namespace).
  * Pools are arrays with a cursor one past the last used slot; a slot is live when its id equals
- * its index. Each Add method is the host's way to place a machine; the setters do what their
- * names say on the component's fields.
+ * its index. The setters do what their names say on the component's fields.
  */
 using System;
 using System.Runtime.CompilerServices;
@@ -19,7 +18,7 @@ public class RecipeExecuteData
     }
 }
 
-public struct InserterComponent { public int id, entityId, pickTarget, insertTarget; }
+public struct InserterComponent { public int id, entityId, pickTarget; }
 
 public struct AssemblerComponent
 {
@@ -162,7 +161,7 @@ public class PowerSystem
     public PowerSystem(PlanetFactory factory) { this.factory = factory; }
 }
 
-public struct BeltComponent { public int id, entityId, segPathId, segIndex, segPivotOffset; }
+public struct BeltComponent { public int id, segPathId, segIndex, segPivotOffset; }
 public struct MonitorComponent { public int id, entityId, targetBeltId, offset; }
 
 public struct SpraycoaterComponent

@@ -1,8 +1,8 @@
 /*
  * Stand-in for the factory game's player side (global namespace): storages and the player's
- * package, the delivery package, the mecha with its lab, forge, hangar and combat modules, and
- * the build tools and windows whose item takes the plug-in redirects. Each consumer method does
- * the one take from the player's package (or its own tmpPackage) that its name implies.
+ * package, the delivery package, the mecha with its lab, forge, hangar and combat and
+ * construction modules, and the player with its package utility. Each consumer method does the
+ * one take that its name implies, from the player's package or the storage it works on.
  */
 using System;
 using System.Collections.Generic;

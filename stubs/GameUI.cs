@@ -72,7 +72,7 @@ public class UIControlPanelObjectEntry : ManualBehaviour
 public class UITurretWindow : ManualBehaviour
 {
     public PlanetFactory factory; public int turretId;
-    /// <summary>Fills the turret with one stack of the best ammo of its type in the package.</summary>
+    /// <summary>Fills the turret up to one stack with the first ammo of its type, in item table order, that the package holds.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     void OnHandFillAmmoButtonClick()
     {
@@ -131,14 +131,12 @@ public static class UIRealtimeTip
 
 public static class VFInput
 {
-    /// <summary>Set when a mouse button's press was taken by a window, so the game does not act on it.</summary>
-    public static bool mouseLeftUsed, mouseRightUsed;
-    public static void UseMouseLeft() => mouseLeftUsed = true;
-    public static void UseMouseRight() => mouseRightUsed = true;
+    /// <summary>Marks a mouse button's press as taken by a window; the game's own input handling is not simulated.</summary>
+    public static void UseMouseLeft() { }
+    public static void UseMouseRight() { }
 }
 
 public static class VFAudio
 {
-    public static readonly List<string> played = new List<string>();
-    public static void Create(string name, Transform follow, Vector3 pos, bool play) { if (play) played.Add(name); }
+    public static void Create(string name, Transform follow, Vector3 pos, bool play) { }
 }

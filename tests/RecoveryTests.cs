@@ -37,7 +37,7 @@ public class RecoveryTests : PluginHost
         plugin.directRecovery.Value = false;
         var station = factory.transport.AddStation(false, 2);
         station.storage[0] = new StationStore { itemId = 1001, count = 60, max = 100, localLogic = ELogisticStorage.Supply };
-        station.storage[1] = new StationStore { itemId = 1101, count = 0, max = 100, localLogic = ELogisticStorage.Demand };
+        station.storage[1] = new StationStore { itemId = 1101, count = 25, inc = 50, max = 100, localLogic = ELogisticStorage.Demand };
         var collector = factory.transport.AddStation(true, 1);
         collector.isCollector = true;
         collector.storage[0] = new StationStore { itemId = 1120, count = 80, max = 100, remoteLogic = ELogisticStorage.Supply };
@@ -45,6 +45,8 @@ public class RecoveryTests : PluginHost
         Frames(1);
 
         Assert.Equal(0, station.storage[0].count); Assert.Equal(60, Store.Count(1001));
+        // A Demand slot drained and refilled in one tick would come back uncoated.
+        Assert.Equal((25, 50), (station.storage[1].count, station.storage[1].inc));
         Assert.Equal(80, collector.storage[0].count);
     }
 
@@ -53,7 +55,7 @@ public class RecoveryTests : PluginHost
     {
         int free = factory.factorySystem.AddAssembler(2303, 5);
         int sorted = factory.factorySystem.AddAssembler(2303, 1);
-        factory.factorySystem.AddInserter(factory.factorySystem.assemblerPool[sorted].entityId, 0);
+        factory.factorySystem.AddInserter(factory.factorySystem.assemblerPool[sorted].entityId);
         plugin.itemStackLimits.Value = "[Gear:1]";
         factory.factorySystem.assemblerPool[free].produced[0] = 30;
         factory.factorySystem.assemblerPool[sorted].produced[0] = 8;
