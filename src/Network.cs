@@ -1379,7 +1379,7 @@ internal sealed class Network {
                 if (lab.recipeId > 0 && NeedsRecipe(lab.recipeExecuteData, lab.served) && FeedRecipe(lab.recipeExecuteData, lab.served, lab.incServed, 1, lab.recipeExecuteData.timeSpend > 5400000 ? 6 : 3 * ((RecipeSpeed(lab.recipeExecuteData, lab.served, lab.incServed, lab.speed, lab.forceAccMode) + 5001) / 10000) + 3)) factory.labPool[id].UpdateNeedsAssemble();
                 // Chained labs pass a relay reserve of 1 for long recipes, else 1 + speedOverride
                 // / 20000; unchained labs pass -1, which means no cap.
-                ScheduleFeed(queue, id, lab.recipeExecuteData, lab.served, InputDelay(lab.recipeExecuteData, lab.served, lab.time, RecipeSpeed(lab.recipeExecuteData, lab.served, lab.incServed, lab.speed, lab.forceAccMode), lab.replicating, lab.nextLabId > 0 ? lab.recipeExecuteData.timeSpend > 5400000 ? 1 : 1 + lab.speedOverride / 20000 : -1), 1, lab.recipeExecuteData.timeSpend > 5400000 ? 6 : 3 * ((RecipeSpeed(lab.recipeExecuteData, lab.served, lab.incServed, lab.speed, lab.forceAccMode) + 5001) / 10000) + 3);
+                ScheduleFeed(queue, id, lab.recipeExecuteData, lab.served, InputDelay(lab.recipeExecuteData, lab.served, lab.time, RecipeSpeed(lab.recipeExecuteData, lab.served, lab.incServed, lab.speed, lab.forceAccMode), lab.replicating, lab.nextLabId > 0 ? lab.recipeExecuteData?.timeSpend > 5400000 ? 1 : 1 + lab.speedOverride / 20000 : -1), 1, lab.recipeExecuteData?.timeSpend > 5400000 ? 6 : 3 * ((RecipeSpeed(lab.recipeExecuteData, lab.served, lab.incServed, lab.speed, lab.forceAccMode) + 5001) / 10000) + 3);
                 continue;
             }
             // The current tech is looked up once per call and shared by every lab taken in it.

@@ -336,7 +336,9 @@ internal static class PlayerInventoryPatches
             // A mecha module (entityId 0) is handled only for the main player; a battle base
             // module uses its storage chain.
             if (!Enabled || factory == null || (__instance.entityId == 0 && player != GameMain.mainPlayer)) return;
-            Collect();
+            // Collected under the store's lock, so it waits while another thread's scope shows the
+            // store in the package.
+            lock (Plugin.Instance.State.inventory) Collect();
             var storages = new List<StorageComponent>();
             if (__instance.entityId == 0) storages.Add(player.package);
             else

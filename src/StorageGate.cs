@@ -337,7 +337,7 @@ internal static class PlayerInventoryPatches
         {
             __state = null;
             if (!Enabled || factory == null || __instance.entityId == 0 && player != GameMain.mainPlayer) return;
-            Collect();
+            lock (Plugin.Instance.State.inventory) Collect();
             var sources = new System.Collections.Generic.List<StorageComponent>();
             if (__instance.entityId == 0) sources.Add(player.package);
             else

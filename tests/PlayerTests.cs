@@ -82,6 +82,25 @@ public class PlayerTests : PluginHost
         Assert.Equal(0, battleBase.storage.grids[0].count);
     }
 
+    static System.Action duringMechaPlacement;
+    static void PauseMechaPlacement() { var run = duringMechaPlacement; duringMechaPlacement = null; run?.Invoke(); }
+
+    [Fact]
+    public void A_battle_base_placing_on_another_thread_does_not_collect_the_mecha_modules_view_of_the_store()
+    {
+        Store.Add(2303, 3); Store.Add(2001, 5);
+        var battleBase = factory.defenseSystem.AddBattleBase(4);
+        var baseModule = new ConstructionModuleComponent { entityId = battleBase.entityId, battleBaseId = battleBase.id };
+        var other = new System.Threading.Thread(() => baseModule.PlaceItems(factory, Player, new[] { 2001 }));
+        // The battle base starts while the mecha module shows the store's stock in the package.
+        duringMechaPlacement = () => { other.Start(); other.Join(500); };
+        var harmony = new Harmony("tests.pause");
+        harmony.Patch(AccessTools.Method(typeof(StorageComponent), nameof(StorageComponent.TakeTailItems)), postfix: new HarmonyMethod(typeof(PlayerTests), nameof(PauseMechaPlacement)));
+        try { new ConstructionModuleComponent().PlaceItems(factory, Player, new[] { 2303 }); other.Join(); }
+        finally { harmony.UnpatchAll("tests.pause"); }
+        Assert.Equal(2, Store.Count(2303)); Assert.Equal(4, Store.Count(2001));
+    }
+
     [Fact]
     public void Build_and_replicator_checks_see_the_store_and_leave_the_package_as_it_was()
     {

@@ -16,6 +16,7 @@ public class SupplyTests : PluginHost
         int self = Machines.AddAssembler(2303, 58);
         int gears = Machines.AddAssembler(2303, 5);
         int lab = Machines.AddLab(false, 9);
+        Machines.AddLab(false, 0); // an idle lab with no recipe yet
         Frames(1);
         Store.Add(1120, 2); Store.Add(1114, 5); Store.Add(1101, 100);
         Frames(60);
