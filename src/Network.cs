@@ -621,14 +621,13 @@ internal sealed class Network {
             }
             // Input is topped up to 240 units; at 240 or more nothing is added.
             if (fractionator.fluidId <= 0 || fractionator.fluidInputCount >= 240) continue;
-            var fluid = id;
             Supply(fractionator.fluidId, 240 - fractionator.fluidInputCount, packet => {
-                var current = sys.fractionatorPool[fluid];
+                var current = sys.fractionatorPool[id];
                 current.fluidInputCount += packet.count;
                 // The cargo counter tracks a quarter of the unit count, so 8 units add 2 cargo.
                 current.fluidInputCargoCount += packet.count / 4f;
                 current.fluidInputInc += packet.inc;
-                sys.fractionatorPool[fluid] = current;
+                sys.fractionatorPool[id] = current;
                 return true;
             }, coat: config.sprayFractionator.Value);
         }
@@ -644,20 +643,19 @@ internal sealed class Network {
         foreach (var id in Due(Job.FractionatorRecover)) {
             var fractionator = sys.fractionatorPool[id];
             if (fractionator.id != id || !Entity(fractionator.entityId) || outputSorters.Contains(fractionator.entityId)) continue;
-            var fractionatorId = id;
             // Products are recovered only when nothing is connected at belt0, under the regular
             // production limits at rank 4.
             if (fractionator.productId > 0 && fractionator.belt0 <= 0) Recover(fractionator.productId,
-                () => sys.fractionatorPool[fractionatorId].productOutputCount,
-                n => { var current = sys.fractionatorPool[fractionatorId]; current.productOutputCount -= n; sys.fractionatorPool[fractionatorId] = current; },
+                () => sys.fractionatorPool[id].productOutputCount,
+                n => { var current = sys.fractionatorPool[id]; current.productOutputCount -= n; sys.fractionatorPool[id] = current; },
                 rank: 4);
             // Fluid output is recovered only when neither fluid port has an output belt.
             // applyAcceptanceLimit false caps it by stock room alone, not by the production limits
             // or the recovery preference.
             if (fractionator.fluidId <= 0 || (fractionator.belt1 > 0 && fractionator.isOutput1) || (fractionator.belt2 > 0 && fractionator.isOutput2)) continue;
             RecoverPacket(fractionator.fluidId,
-                () => new(sys.fractionatorPool[fractionatorId].fluidOutputCount, sys.fractionatorPool[fractionatorId].fluidOutputInc),
-                packet => { var current = sys.fractionatorPool[fractionatorId]; current.fluidOutputCount = packet.count; current.fluidOutputInc = packet.inc; sys.fractionatorPool[fractionatorId] = current; }, applyAcceptanceLimit: false, rank: 4);
+                () => new(sys.fractionatorPool[id].fluidOutputCount, sys.fractionatorPool[id].fluidOutputInc),
+                packet => { var current = sys.fractionatorPool[id]; current.fluidOutputCount = packet.count; current.fluidOutputInc = packet.inc; sys.fractionatorPool[id] = current; }, applyAcceptanceLimit: false, rank: 4);
         }
     }
 
@@ -754,9 +752,9 @@ internal sealed class Network {
             if (Supply(recipe.requires[i], missing, packet => {
                 // checked arithmetic throws instead of wrapping; the exception leaves Supply
                 // before the stock is debited and before either array is written.
-                var index = checked(served[slot] + packet.count);
+                var count = checked(served[slot] + packet.count);
                 var increments = checked(inc[slot] + packet.inc);
-                served[slot] = index;
+                served[slot] = count;
                 inc[slot] = increments;
                 return true;
             }, spray) > 0) any = true;
@@ -923,9 +921,8 @@ internal sealed class Network {
         foreach (var id in Due(Job.Photon)) {
             var gen = power.genPool[id];
             if (gen.id != id || !Entity(gen.entityId) || !gen.gamma || HasOutput(gen.entityId) || gen.productId <= 0 || gen.productCount < 1) continue;
-            var generatorId = id;
-            Recover(gen.productId, () => (int)power.genPool[generatorId].productCount,
-                n => { var current = power.genPool[generatorId]; current.productCount -= n; power.genPool[generatorId] = current; }, rank: 1);
+            Recover(gen.productId, () => (int)power.genPool[id].productCount,
+                n => { var current = power.genPool[id]; current.productCount -= n; power.genPool[id] = current; }, rank: 1);
         }
     }
 
@@ -1030,9 +1027,8 @@ internal sealed class Network {
             // A miner qualifies only without an insert target and without any outlet. Its product
             // carries no increments, so the packet is built with 0.
             if (m.id != i || !Entity(m.entityId) || m.productId <= 0 || m.insertTarget != 0 || HasOutput(m.entityId)) continue;
-            var minerId = i;
-            RecoverPacket(m.productId, () => new(sys.minerPool[minerId].productCount, 0),
-                packet => { var current = sys.minerPool[minerId]; current.productCount = packet.count; sys.minerPool[minerId] = current; }, rank: 5);
+            RecoverPacket(m.productId, () => new(sys.minerPool[i].productCount, 0),
+                packet => { var current = sys.minerPool[i]; current.productCount = packet.count; sys.minerPool[i] = current; }, rank: 5);
         }
         var transport = f.transport;
         if (transport?.stationPool is null) return;
@@ -1393,7 +1389,7 @@ internal sealed class Network {
                 // Each matrix item adds 3600 to served and 3600 times its increment; with 3600
                 // served, the request is (36000 - 3600) / 3600 = 9 items, filling the slot to
                 // 36000.
-                if (Supply(item, Math.Max(0, (36000 - lab.matrixServed[i]) / 3600), packet => { var index = checked(lab.matrixServed[slot] + 3600 * packet.count); var increments = checked(lab.matrixIncServed[slot] + 3600 * packet.inc); lab.matrixServed[slot] = index; lab.matrixIncServed[slot] = increments; return true; }) > 0) any = true;
+                if (Supply(item, Math.Max(0, (36000 - lab.matrixServed[i]) / 3600), packet => { var count = checked(lab.matrixServed[slot] + 3600 * packet.count); var increments = checked(lab.matrixIncServed[slot] + 3600 * packet.inc); lab.matrixServed[slot] = count; lab.matrixIncServed[slot] = increments; return true; }) > 0) any = true;
             }
             if (any) factory.labPool[id].UpdateNeedsResearch();
             var waiting = false;
