@@ -588,7 +588,7 @@ internal sealed class Network {
                     current.count = packet.count;
                     current.inc = packet.inc;
                     station.storage[slot] = current;
-                }, Rules.StationAvailable(store.count, store.localOrder, store.remoteOrder), true, 1);
+                }, Rules.StationAvailable(store.count, store.localOrder, store.remoteOrder), true, RecoveryPriority.Unlimited);
             }
         }
     }
@@ -648,14 +648,14 @@ internal sealed class Network {
             if (fractionator.productId > 0 && fractionator.belt0 <= 0) Recover(fractionator.productId,
                 () => sys.fractionatorPool[id].productOutputCount,
                 n => { var current = sys.fractionatorPool[id]; current.productOutputCount -= n; sys.fractionatorPool[id] = current; },
-                rank: 4);
+                rank: RecoveryPriority.Normal);
             // Fluid output is recovered only when neither fluid port has an output belt.
             // applyAcceptanceLimit false caps it by stock room alone, not by the production limits
             // or the recovery preference.
             if (fractionator.fluidId <= 0 || (fractionator.belt1 > 0 && fractionator.isOutput1) || (fractionator.belt2 > 0 && fractionator.isOutput2)) continue;
             RecoverPacket(fractionator.fluidId,
                 () => new(sys.fractionatorPool[id].fluidOutputCount, sys.fractionatorPool[id].fluidOutputInc),
-                packet => { var current = sys.fractionatorPool[id]; current.fluidOutputCount = packet.count; current.fluidOutputInc = packet.inc; sys.fractionatorPool[id] = current; }, applyAcceptanceLimit: false, rank: 4);
+                packet => { var current = sys.fractionatorPool[id]; current.fluidOutputCount = packet.count; current.fluidOutputInc = packet.inc; sys.fractionatorPool[id] = current; }, applyAcceptanceLimit: false, rank: RecoveryPriority.Normal);
         }
     }
 
@@ -820,7 +820,7 @@ internal sealed class Network {
     /// 1143, the same ids as sprayItems, are excluded, and id 1120 is allowed only when
     /// HydrogenPolicy.CanUse accepts its stock count against hydrogenMinimumInventory.
     /// </summary>
-    private bool FuelAllowed(ItemProto p, PowerGeneratorComponent gen) => p is not null && p.HeatValue > 0 && (p.FuelType & gen.fuelMask) != 0 && (gen.fuelMask != 1 || p.ID < 1141 || p.ID > 1143) && (gen.fuelMask != 1 || p.ID != 1120 || HydrogenPolicy.CanUse(inventory.Count(p.ID), config.hydrogenMinimumInventory.Value));
+    private bool FuelAllowed(ItemProto p, PowerGeneratorComponent gen) => p is not null && p.HeatValue > 0 && (p.FuelType & gen.fuelMask) != 0 && (gen.fuelMask != 1 || p.ID < 1141 || p.ID > 1143) && (gen.fuelMask != 1 || p.ID != HydrogenPolicy.ItemId || HydrogenPolicy.CanUse(inventory.Count(p.ID), config.hydrogenMinimumInventory.Value));
 
     /// <summary>
     /// Picks the stocked item with the highest Ability whose catalyst type matches the generator's
@@ -922,7 +922,7 @@ internal sealed class Network {
             var gen = power.genPool[id];
             if (gen.id != id || !Entity(gen.entityId) || !gen.gamma || HasOutput(gen.entityId) || gen.productId <= 0 || gen.productCount < 1) continue;
             Recover(gen.productId, () => (int)power.genPool[id].productCount,
-                n => { var current = power.genPool[id]; current.productCount -= n; power.genPool[id] = current; }, rank: 1);
+                n => { var current = power.genPool[id]; current.productCount -= n; power.genPool[id] = current; }, rank: RecoveryPriority.Unlimited);
         }
     }
 
@@ -969,7 +969,7 @@ internal sealed class Network {
     /// preferred, moves as much as the production limit allows. The delegate is read twice, once to
     /// test and once to size the move.
     /// </summary>
-    private void Recover(int item, Func<int> stock, Action<int> subtract, int rank = 4) {
+    private void Recover(int item, Func<int> stock, Action<int> subtract, int rank = RecoveryPriority.Normal) {
         if (stock() <= 0 || !PreferRecovery(item, rank)) return;
         var movable = (int)Math.Min(Math.Max(0, stock()), ProductionLimit.Room(inventory, item, config.buildingStacks.Value, config.matrixStacks.Value, config.itemStackLimits.Value, config.allItemStacks.Value));
         if (movable <= 0) return;
@@ -1010,10 +1010,10 @@ internal sealed class Network {
             if (exchanger.id != id || !Entity(exchanger.entityId) || HasOutput(exchanger.entityId)) continue;
             if (exchanger.targetState == 1 && exchanger.fullId > 0) RecoverPacket(exchanger.fullId,
                 () => new(power.excPool[id].fullCount, power.excPool[id].fullInc),
-                packet => { var current = power.excPool[id]; current.SetFullCount(packet.count, packet.inc); power.excPool[id] = current; }, rank: 4);
+                packet => { var current = power.excPool[id]; current.SetFullCount(packet.count, packet.inc); power.excPool[id] = current; }, rank: RecoveryPriority.Normal);
             else if (exchanger.targetState == -1 && exchanger.emptyId > 0) RecoverPacket(exchanger.emptyId,
                 () => new(power.excPool[id].emptyCount, power.excPool[id].emptyInc),
-                packet => { var current = power.excPool[id]; current.SetEmptyCount(packet.count, packet.inc); power.excPool[id] = current; }, rank: 4);
+                packet => { var current = power.excPool[id]; current.SetEmptyCount(packet.count, packet.inc); power.excPool[id] = current; }, rank: RecoveryPriority.Normal);
         }
     }
 
@@ -1028,7 +1028,7 @@ internal sealed class Network {
             // carries no increments, so the packet is built with 0.
             if (m.id != i || !Entity(m.entityId) || m.productId <= 0 || m.insertTarget != 0 || HasOutput(m.entityId)) continue;
             RecoverPacket(m.productId, () => new(sys.minerPool[i].productCount, 0),
-                packet => { var current = sys.minerPool[i]; current.productCount = packet.count; sys.minerPool[i] = current; }, rank: 5);
+                packet => { var current = sys.minerPool[i]; current.productCount = packet.count; sys.minerPool[i] = current; }, rank: RecoveryPriority.Mining);
         }
         var transport = f.transport;
         if (transport?.stationPool is null) return;
@@ -1043,7 +1043,7 @@ internal sealed class Network {
                 if (store.itemId <= 0 || store.count <= 0) continue;
                 var amount = Rules.StationAvailable(store.count, store.localOrder, store.remoteOrder);
                 RecoverPacket(store.itemId, () => new(station.storage[slot].count, station.storage[slot].inc),
-                    packet => { var current = station.storage[slot]; current.count = packet.count; current.inc = packet.inc; station.storage[slot] = current; }, amount, true, 5);
+                    packet => { var current = station.storage[slot]; current.count = packet.count; current.inc = packet.inc; station.storage[slot] = current; }, amount, true, RecoveryPriority.Mining);
             }
         }
     }
@@ -1054,7 +1054,7 @@ internal sealed class Network {
     /// applyAcceptanceLimit is set and plain stock room otherwise. With count 10, limit 3 and room
     /// 50 the slot is set to 7. Sources with negative increments are left alone.
     /// </summary>
-    private void RecoverPacket(int item, Func<Packet> stock, Action<Packet> set, int limit = int.MaxValue, bool applyAcceptanceLimit = true, int rank = 4) {
+    private void RecoverPacket(int item, Func<Packet> stock, Action<Packet> set, int limit = int.MaxValue, bool applyAcceptanceLimit = true, int rank = RecoveryPriority.Normal) {
         var current = stock();
         if (current.count <= 0) return;
         if (applyAcceptanceLimit && !PreferRecovery(item, rank)) return;
@@ -1955,13 +1955,13 @@ internal sealed class Network {
             for (var j = 0; j < station.storage.Length; j++) { int index = j; var item = station.storage[j].itemId;
                 // The delegates capture station, slot and item; once the slot no longer matches,
                 // CollectorStock reports 0, so stale entries give nothing until the next rebuild.
-                inventory.recovery.Add(this, item, 1, () => CollectorStock(i, station, index, item), requested => { var moved = Math.Min(requested, CollectorStock(i, station, index, item)); if (moved <= 0) return 0; var slot = station.storage[index]; var inc = Rules.SplitInc(slot.count, Math.Max(0, slot.inc), moved); slot.count -= moved; slot.inc -= inc; station.storage[index] = slot; this.moved += moved; return moved; });
+                inventory.recovery.Add(this, item, RecoveryPriority.Unlimited, () => CollectorStock(i, station, index, item), requested => { var moved = Math.Min(requested, CollectorStock(i, station, index, item)); if (moved <= 0) return 0; var slot = station.storage[index]; var inc = Rules.SplitInc(slot.count, Math.Max(0, slot.inc), moved); slot.count -= moved; slot.inc -= inc; station.storage[index] = slot; this.moved += moved; return moved; });
             }
         }
         var power = f.powerSystem;
         // Every generator's product id is recorded, including generators that are not registered.
         if (power?.genPool is not null) foreach (var i in Active(PoolKind.Generator, power.genPool, power.genCursor)) { var gen = power.genPool[i]; recoveryPhotonItems[i] = gen.productId; if (!gen.gamma || gen.productId <= 0) continue; var item = gen.productId; var entity = gen.entityId;
-            inventory.recovery.Add(this, item, 1, () => PhotonStock(i, entity, item), requested => { var moved = Math.Min(requested, PhotonStock(i, entity, item)); if (moved <= 0) return 0; var current = f.powerSystem.genPool[i]; current.productCount -= moved; f.powerSystem.genPool[i] = current; this.moved += moved; return moved; }); }
+            inventory.recovery.Add(this, item, RecoveryPriority.Unlimited, () => PhotonStock(i, entity, item), requested => { var moved = Math.Min(requested, PhotonStock(i, entity, item)); if (moved <= 0) return 0; var current = f.powerSystem.genPool[i]; current.productCount -= moved; f.powerSystem.genPool[i] = current; this.moved += moved; return moved; }); }
     }
 
     private void RegisterRecipe(int id, int entity, RecipeExecuteData recipe, int[] produced, bool lab) {

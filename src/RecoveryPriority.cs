@@ -19,7 +19,7 @@ namespace lordaTix
             VeinProto[] current = LDB.veins?.dataArray;
             if (current == veins && rareItems.Count > 0) return;
             veins = current; rareItems.Clear();
-            foreach (int item in new[] { 1011, 1012, 1013, 1014, 1015, 1016, 1120 }) rareItems.Add(item);
+            foreach (int item in new[] { 1011, 1012, 1013, 1014, 1015, 1016, HydrogenPolicy.ItemId }) rareItems.Add(item);
             if (current != null) foreach (VeinProto vein in current) if (vein != null && vein.ID >= 8 && vein.MiningItem > 0) rareItems.Add(vein.MiningItem);
         }
         internal static int Recipe(RecipeExecuteData recipe)
