@@ -51,7 +51,7 @@ internal static class ManualResearchPolicy
             {
                 // Example: a count of 8000 with room for 1 gives min(2, 1) = 1, so 3600 leaves the
                 // buffer and one item enters the inventory.
-                var n = (int)System.Math.Min((long)(buffer.GetCount(item) / 3600), inventory.Room(item));
+                var n = (int)System.Math.Min(buffer.GetCount(item) / 3600, inventory.Room(item));
                 if (n > 0) { buffer.Alter(item, -n * 3600); inventory.Add(item, n); }
             }
         }

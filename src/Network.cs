@@ -390,7 +390,7 @@ internal sealed class Network {
         if (store?.storagePool is null) return;
         foreach (var i in Cycle(store.storageCursor, store.storagePool.Length)) {
             var storage = store.storagePool[i];
-            if ((object)storage is null || storage.id != i || !Entity(storage.entityId)) continue;
+            if (storage is null || storage.id != i || !Entity(storage.entityId)) continue;
             var proto = LDB.items.Select(f.entityPool[storage.entityId].protoId);
             // The entity's protoId is looked up as an item; boxes whose item is not a storage
             // building are skipped unless the entity belongs to a battle base.
@@ -1837,7 +1837,7 @@ internal sealed class Network {
                 // Ticks until ammo runs low: items beyond the loaded one times bullets per item,
                 // plus the bullets loaded. With 3 items of 10 bullets and 4 loaded that is 24,
                 // Deadline 23, halved to 11.
-                delay = Deadline((Math.Max(0, turret.itemCount - 1) * bullets + turret.bulletCount));
+                delay = Deadline(Math.Max(0, turret.itemCount - 1) * bullets + turret.bulletCount);
                 wait = turret.itemCount == 0;
                 break;
             case Job.Ejector:

@@ -19,7 +19,7 @@ namespace lordaTix
             byte[] data; using (MemoryStream body = new MemoryStream()) using (BinaryWriter writer = new BinaryWriter(body)) { state.Write(writer); writer.Flush(); data = body.ToArray(); }
             // The header is written as raw bytes with no length prefix, so Read must know its
             // exact length.
-            target.Write(Header); target.Write((int)2); target.Write(data.Length); target.Write(Hash(data)); target.Write(data);
+            target.Write(Header); target.Write(2); target.Write(data.Length); target.Write(Hash(data)); target.Write(data);
         }
         internal static WorldState Read(BinaryReader source)
         {
