@@ -6,7 +6,6 @@
  */
 using HarmonyLib;
 using System;
-using System.Runtime.CompilerServices;
 
 namespace lordaTix
 {

@@ -6,10 +6,7 @@
  * step. Every scope saves its counters in a prefix and puts them back in a finalizer, so nesting
  * and exceptions leave them as they were.
  */
-using BepInEx;
-using UnityEngine;
 using System.Collections.Generic;
-using UnityEngine.UI;
 using HarmonyLib;
 using System.Reflection;
 using System;

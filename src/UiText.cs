@@ -3,7 +3,6 @@
  * name when that is empty. Fixed Japanese UI labels become English unless the game runs in
  * Japanese, and labels with no mapping pass through unchanged.
  */
-using UnityEngine;
 namespace lordaTix {
   internal static class UiText {
     internal static string ItemName(ItemProto item) {

@@ -4,13 +4,9 @@
  * ProductionLimit turns stack-count settings into per-item ceilings, where -1 means no ceiling,
  * and Room and AllProductsOverLimit read those ceilings.
  */
-using HarmonyLib;
 using System.Globalization;
 using System;
 using System.Collections.Generic;
-using BepInEx;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace lordaTix;
 

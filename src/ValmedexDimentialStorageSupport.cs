@@ -2,13 +2,7 @@
  * Arithmetic for taking from the shared store and for spreading spray points (inc) over a count:
  * each item holds inc / count points, and inc % count of them hold one more.
  */
-using System.Reflection;
-using HarmonyLib;
-
 using System;
-using BepInEx;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace lordaTix;
 

@@ -4,7 +4,6 @@
  * Read must consume that same order, and it throws on bad counts, out-of-range fields or duplicate
  * keys.
  */
-using System;
 using System.Collections.Generic;
 using System.IO;
 namespace lordaTix {
